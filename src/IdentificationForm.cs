@@ -31,10 +31,11 @@ namespace UAREUManager
 
     protected override void Process(FeatureSet features)
     {
+      DPFP.Verification.Verification verifier = new DPFP.Verification.Verification();
       UserID match = null;
       foreach (User user in _AppData._Users)
         foreach (FingerPosition finger in user.FingerPositions)
-          if (new DPFP.Verification.Verification().Verify(features, user.Template(finger)))
+          if (verifier.Verify(features, user.Template(finger)))
             match = user.ID;
 
       if (match == null || (_Found != null && !match.Equals(_Found)))
