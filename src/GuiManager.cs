@@ -468,17 +468,17 @@ namespace UAREUManager
 
     public void Update()
     {
-      c();
+      _OnChange();
     }
 
-    private OnChangeHandler c;
+    private OnChangeHandler _OnChange;
 
     public event OnChangeHandler OnChange 
     {
       // The same lock guards adding and removing, so concurrent subscriptions do not lose a
       // handler; Update reads the delegate without it.
-      add { lock (this) { c += value; } }
-      remove { lock (this) { c -= value; } }
+      add { lock (this) { _OnChange += value; } }
+      remove { lock (this) { _OnChange -= value; } }
     }
 	
   }
