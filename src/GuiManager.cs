@@ -117,8 +117,7 @@ namespace UAREUManager
             User ThisUser = _AppData._Users[new UserID(UserID)];
             for (int i = 0; i < ThisUser.FingerPositions.Count; i++)
             {
-                int test = (int) ThisUser.FingerPositions[i];
-                sb.Append(test.ToString("g", System.Globalization.CultureInfo.InvariantCulture));
+                sb.Append(((int)ThisUser.FingerPositions[i]).ToString("g", System.Globalization.CultureInfo.InvariantCulture));
                 sb.Append(" ");
             }
             // Drops the trailing space, so two fingers at positions 1 and 6 give "1 6".
@@ -288,7 +287,7 @@ namespace UAREUManager
             DialogResult res = _Enroller.ShowDialog();
             // Cancel gives -9014. If no template was added, -9006 is set only when AppData
             // recorded an error text.
-            if (res.ToString().Equals("Cancel"))
+            if (res == DialogResult.Cancel)
             {
                 _LastError = -9014;
                 _LastErrorString = "";
